@@ -403,17 +403,17 @@ namespace BugReporter
         private string GetMachineLocation()
         {
             // Machine names starting with 2KG use the three characters after that prefix as the
-            // location code; others use their first three. Names shorter than 6 or 3 characters
-            // make Substring throw, which aborts the constructor.
+            // location code; others use their first three. A shorter name gives the characters
+            // that are there.
             String machineName = Environment.MachineName;
             String result = null;
             if (machineName.StartsWith("2KG", StringComparison.CurrentCultureIgnoreCase))
             {
-                result = machineName.Substring(3, 3).ToUpper();
+                result = machineName.Substring(3, Math.Min(3, machineName.Length - 3)).ToUpper();
             }
             else 
             {
-                result = machineName.Substring(0, 3).ToUpper();
+                result = machineName.Substring(0, Math.Min(3, machineName.Length)).ToUpper();
             }
             return result;
         }
