@@ -34,6 +34,7 @@ namespace BugReporter.GUI
             m_link = new LinkLabel();
             m_link.AutoSize = true;
             m_link.Location = new Point(12, 36);
+            m_link.UseMnemonic = false;
             m_link.Text = url;
             m_link.LinkClicked += new LinkLabelLinkClickedEventHandler(OnLinkClicked);
 
