@@ -456,6 +456,7 @@ namespace BugReporter
 
                     XmlDocument document = new XmlDocument();
                     string strOutput = readStream.ReadToEnd().Trim();
+                    httpWebResponse.Close();
                     document.LoadXml(strOutput);
 
                     XmlNode firstNode = document.DocumentElement.FirstChild;
@@ -627,6 +628,7 @@ namespace BugReporter
             XmlDocument document = new XmlDocument();
 
             string result = readStream.ReadToEnd();
+            httpWebResponse.Close();
             try
             {
                 // A reply that is not XML, such as an HTML error page, is wrapped with the raw
