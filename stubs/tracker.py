@@ -57,7 +57,7 @@ def new_case(fields, files):
     for filename, data in files:
         with open(os.path.join(folder, "files", os.path.basename(filename)), "wb") as f:
             f.write(data)
-    return '<case ixBug="%d" operations="edit,assign,resolve,email,remind"></case>' % n
+    return '<case ixBug="%d"/>' % n
 
 
 class Handler(BaseHTTPRequestHandler):
