@@ -423,8 +423,8 @@ namespace BugReporter
             Token = null;
             const string user = "<USERNAME>";
             const string pass = "<PASSWORD>";
-            // The loop never runs twice: both a token reply and an error reply clear the flag, and
-            // any other first element exits without a token.
+            // The loop never runs twice: a token reply, an error reply and any other first element
+            // all clear the flag; the last leaves without a token.
             bool bTryLoginAgain = true;
             while (bTryLoginAgain)
             {
@@ -479,6 +479,8 @@ namespace BugReporter
                         Token = firstNode.InnerText;
                         bTryLoginAgain = false;
                     }
+                    else
+                        bTryLoginAgain = false;
                 }
             }
         }

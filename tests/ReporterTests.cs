@@ -8,6 +8,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using Xunit;
 
@@ -83,6 +84,15 @@ namespace BugReporter.Tests
             config.Save();
         }
 
+        private static int FreePort()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
         private static IReporter NewReporter(bool unattended)
         {
             IReporter reporter = new Reporter();
@@ -128,11 +138,7 @@ namespace BugReporter.Tests
         [Fact]
         public void UnattendedReportWithoutTrackerFails()
         {
-            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int closedPort = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            WebRequest.DefaultWebProxy = new WebProxy("127.0.0.1", closedPort);
+            WebRequest.DefaultWebProxy = new WebProxy("127.0.0.1", FreePort());
 
             IReporter reporter = NewReporter(true);
             reporter.AddTitle("Crash");
@@ -257,7 +263,7 @@ namespace BugReporter.Tests
         }
 
         [Fact]
-        public void RefusedLogonMailsTheCrashDesk()
+        public async Task RefusedLogonMailsTheCrashDesk()
         {
             StartTracker("--project", "146");
             string mail = Path.Combine(m_dir, "mail");
@@ -273,6 +279,32 @@ namespace BugReporter.Tests
             Assert.Contains("Subject: [Unreported Crash] from BOX7: Logon failed: code(1)", sent);
             Assert.Contains("line one", sent);
             Assert.Contains("[CALLSTACK]\r\nat Render()", sent);
+
+            // A logon reply that is neither a token nor an error ends the logon without a token.
+            int port = FreePort();
+            using (HttpListener odd = new HttpListener())
+            {
+                odd.Prefixes.Add("http://*:" + port + "/");
+                odd.Start();
+                _ = Task.Run(delegate
+                {
+                    while (true)
+                    {
+                        HttpListenerContext context = odd.GetContext();
+                        byte[] reply = Encoding.UTF8.GetBytes("<response><people/></response>");
+                        context.Response.OutputStream.Write(reply, 0, reply.Length);
+                        context.Response.Close();
+                    }
+                });
+                WebRequest.DefaultWebProxy = new WebProxy("127.0.0.1", port);
+                reporter = NewReporter(true);
+                reporter.AddTitle("Crash");
+                reporter.AddMessage("line");
+                Task<string> report = Task.Run(() => reporter.Report());
+
+                Assert.Same(report, await Task.WhenAny(report, Task.Delay(TimeSpan.FromSeconds(20))));
+                Assert.Equal("Submit failed.", await report);
+            }
         }
 
         #endregion
