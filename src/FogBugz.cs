@@ -586,11 +586,12 @@ namespace BugReporter
                         }
                         catch (Exception e)
                         {
-                            System.Windows.Forms.MessageBox.Show("Unable to submit file " + f + " to FogBugz.  Reason:\n" +
-                                                                e.Message,
-                                                                "File open failed",
-                                                                System.Windows.Forms.MessageBoxButtons.OK,
-                                                                System.Windows.Forms.MessageBoxIcon.Asterisk);
+                            if (!IsUnattended)
+                                System.Windows.Forms.MessageBox.Show("Unable to submit file " + f + " to FogBugz.  Reason:\n" +
+                                                                    e.Message,
+                                                                    "File open failed",
+                                                                    System.Windows.Forms.MessageBoxButtons.OK,
+                                                                    System.Windows.Forms.MessageBoxIcon.Asterisk);
                         }
                     }
                 }

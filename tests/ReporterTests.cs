@@ -227,6 +227,18 @@ namespace BugReporter.Tests
             Assert.Contains(Path.GetFileName(folder) + "/second.log" + NL, evt);
             Assert.Contains("File copy failed (" + missing + ")", evt);
             Assert.Equal(shotBytes, File.ReadAllBytes(Directory.GetFiles(Tracker("1", "files")).Single()));
+
+            // Unattended, a screenshot that cannot be opened is left out without a dialog.
+            bool asked = false;
+            WhenShown("File open failed", delegate (Form form) { asked = true; Click(form, "OK"); });
+            reporter = NewReporter(true);
+            reporter.AddTitle("Crash");
+            reporter.AddMessage("line");
+            reporter.AddScreenShot(missing);
+            reporter.Report();
+
+            Assert.False(asked);
+            Assert.Empty(Directory.GetFiles(Tracker("2", "files")));
         }
 
         [Fact]
