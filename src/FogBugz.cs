@@ -582,6 +582,7 @@ namespace BugReporter
                             bytes.Enqueue(ascii.GetBytes(lf + lf));
                             // The raw bytes are sent even though the header declares base64.
                             bytes.Enqueue(reader.ReadBytes((int)stream.Length));
+                            reader.Close();
                             bytes.Enqueue(ascii.GetBytes(lf));
                         }
                         catch (Exception e)
