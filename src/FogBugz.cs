@@ -720,10 +720,13 @@ namespace BugReporter
                     if (regkeyCheckType.GetValue("Extension").ToString().ToLower() == sExtension)
                     {
                         retval = strKeyName;
+                        regkeyCheckType.Close();
                         break;
                     }
                 }
+                regkeyCheckType.Close();
             }
+            regKeyTypes.Close();
             return retval;
         }
 
