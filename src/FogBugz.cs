@@ -564,7 +564,7 @@ namespace BugReporter
                     {
                         try
                         {
-                            FileStream stream = new FileStream(f, FileMode.Open);
+                            FileStream stream = new FileStream(f, FileMode.Open, FileAccess.Read);
                             BinaryReader reader = new BinaryReader(stream);
 
                             bytes.Enqueue(ascii.GetBytes("--" + boundary + lf));
