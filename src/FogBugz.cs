@@ -613,15 +613,9 @@ namespace BugReporter
                 WebReq.ContentLength = length;
 
                 Stream newStream = WebReq.GetRequestStream();
-                {
-                    string xx = "";
-                    foreach (Byte[] b in bytes)
-                    {
-                        newStream.Write(b, 0, b.Length);
-                        xx += ascii.GetString(b);
-                    }
-                    newStream.Close();
-                }
+                foreach (Byte[] b in bytes)
+                    newStream.Write(b, 0, b.Length);
+                newStream.Close();
             }
 
             HttpWebResponse httpWebResponse = (HttpWebResponse)WebReq.GetResponse();
