@@ -636,8 +636,7 @@ namespace BugReporter
             catch (Exception e)
             {
                 string message = "RunCommand failed to parse the return string from the server: " + Environment.NewLine + result;
-                Exception x = new Exception(message, e);
-                throw x;
+                throw new Exception(message, e);
             }
 
             return document;
@@ -683,7 +682,7 @@ namespace BugReporter
             {
                 // Next's upper bound is exclusive, so the final character of the set is never
                 // picked.
-                int index = (int)System.Math.Floor((double)r.Next(0, chars.Length - 1));
+                int index = r.Next(0, chars.Length - 1);
                 s += chars.Substring(index, 1);
             }
 
