@@ -155,7 +155,7 @@ namespace BugReporter
                     // A fresh GUID folder per submission stops files with the same name from
                     // different reports overwriting each other in the store.
                     Guid g = Guid.NewGuid();
-                    string directory = m_StoreUrl + "" + g.ToString();
+                    string directory = m_StoreUrl + g.ToString();
                     try
                     {
                         System.IO.Directory.CreateDirectory(directory);
@@ -169,7 +169,7 @@ namespace BugReporter
                                 // The link is built by plain concatenation, so ServeUrl must begin
                                 // and end with the separators the link needs; the default
                                 // "/bos-crashreports/crashreports/" supplies them.
-                                Message += "pretty://" + filename + m_ServeUrl + @g.ToString() + @"/" + filename + Environment.NewLine;
+                                Message += "pretty://" + filename + m_ServeUrl + g.ToString() + "/" + filename + Environment.NewLine;
                             }
                             catch (Exception)
                             {
