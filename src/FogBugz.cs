@@ -39,7 +39,7 @@ namespace BugReporter
         }
 
         // ---------------------------------------------------------------
-        // ------------------- I NTTERNAL PROPERTY METHODS ---------------
+        // ------------------- INTERNAL PROPERTY METHODS -----------------
         // ---------------------------------------------------------------
         #region Properties
         public string Title { get { return m_title; } set { m_title = value; } }
@@ -63,7 +63,7 @@ namespace BugReporter
         #endregion
 
         // ---------------------------------------------------------------
-        // ------------------- I NTTERNAL STANDARD METHODS ---------------
+        // ------------------- INTERNAL STANDARD METHODS -----------------
         // ---------------------------------------------------------------
         #region Standard Methods
         public void AddFile(string file)
@@ -137,9 +137,9 @@ namespace BugReporter
                     // so that identical descriptions map to the same value. ASCII encoding turns
                     // non-ASCII characters into '?', so descriptions differing only in those
                     // characters hash the same.
-                    MD5CryptoServiceProvider x = new MD5CryptoServiceProvider();
+                    MD5CryptoServiceProvider md5 = new MD5CryptoServiceProvider();
                     byte[] bs = System.Text.Encoding.ASCII.GetBytes(ScoutDescription);
-                    bs = x.ComputeHash(bs);
+                    bs = md5.ComputeHash(bs);
                     string s = BitConverter.ToString(bs);
                     Parameters.Add("sScoutDescription", s);
                 }
@@ -354,7 +354,7 @@ namespace BugReporter
         #endregion
 
         // ---------------------------------------------------------------
-        // ------------------- I NTTERNAL HELPER METHODS -----------------
+        // ------------------- INTERNAL HELPER METHODS -------------------
         // ---------------------------------------------------------------
         #region Helpers
         private void DetermineLocationSpecificUrls()
