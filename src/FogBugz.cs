@@ -27,8 +27,7 @@ namespace BugReporter
             if (String.IsNullOrEmpty(URL))
                 throw new Exception("URL cannot be empty.");
 
-            // Runs before the URL is checked against nothing else, so a missing or unreadable
-            // config shows a message box even in unattended mode.
+            // A missing or unreadable config shows a message box here, even in unattended mode.
             DetermineLocationSpecificUrls();
             Files = new List<string>();
             this.URL = URL;
