@@ -19,7 +19,7 @@ namespace BugReporter
 		void		Init(bool unattended);
 		string	Report();
 		void		AddTitle(string title);
-		void		AddError(string title);
+		void		AddError(string error);
 		void		AddVersion(string version);
 		void		AddMachine(string machine);
 		void		AddMessage(string message);
