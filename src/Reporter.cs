@@ -2,7 +2,6 @@ using System;
 
 namespace BugReporter
 {
-    using System;
     using System.Runtime.InteropServices;
 
     /// <summary>
