@@ -564,24 +564,24 @@ namespace BugReporter
                         try
                         {
                             FileStream stream = new FileStream(f, FileMode.Open, FileAccess.Read);
-                            BinaryReader reader = new BinaryReader(stream);
-
-                            bytes.Enqueue(ascii.GetBytes("--" + boundary + lf));
-                            bytes.Enqueue(ascii.GetBytes("Content-Disposition: form-data; name=\""));
-                            // Files are renumbered from 1 in the order they are enumerated, and
-                            // nFileCount below reports how many were actually read, so files that
-                            // fail to open are left out of the count.
-                            bytes.Enqueue(ascii.GetBytes("File" + string.Format("{0}", ++i)));
-                            bytes.Enqueue(ascii.GetBytes("\"; filename=\""));
-                            bytes.Enqueue(ascii.GetBytes(Path.GetFileName(f)));
-                            bytes.Enqueue(ascii.GetBytes("\"" + lf));
-                            bytes.Enqueue(ascii.GetBytes("Content-Transfer-Encoding: base64" + lf));
-                            bytes.Enqueue(ascii.GetBytes("Content-Type: "));
-                            bytes.Enqueue(ascii.GetBytes(GetMIMEType(f)));
-                            bytes.Enqueue(ascii.GetBytes(lf + lf));
-                            // The raw bytes are sent even though the header declares base64.
-                            bytes.Enqueue(reader.ReadBytes((int)stream.Length));
-                            reader.Close();
+                            using (BinaryReader reader = new BinaryReader(stream))
+                            {
+                                bytes.Enqueue(ascii.GetBytes("--" + boundary + lf));
+                                bytes.Enqueue(ascii.GetBytes("Content-Disposition: form-data; name=\""));
+                                // Files are renumbered from 1 in the order they are enumerated, and
+                                // nFileCount below reports how many were actually read, so files that
+                                // fail to open are left out of the count.
+                                bytes.Enqueue(ascii.GetBytes("File" + string.Format("{0}", ++i)));
+                                bytes.Enqueue(ascii.GetBytes("\"; filename=\""));
+                                bytes.Enqueue(ascii.GetBytes(Path.GetFileName(f)));
+                                bytes.Enqueue(ascii.GetBytes("\"" + lf));
+                                bytes.Enqueue(ascii.GetBytes("Content-Transfer-Encoding: base64" + lf));
+                                bytes.Enqueue(ascii.GetBytes("Content-Type: "));
+                                bytes.Enqueue(ascii.GetBytes(GetMIMEType(f)));
+                                bytes.Enqueue(ascii.GetBytes(lf + lf));
+                                // The raw bytes are sent even though the header declares base64.
+                                bytes.Enqueue(reader.ReadBytes((int)stream.Length));
+                            }
                             bytes.Enqueue(ascii.GetBytes(lf));
                         }
                         catch (Exception e)
