@@ -705,18 +705,17 @@ namespace BugReporter
 
             foreach (string strKeyName in regKeyTypes.GetSubKeyNames())
             {
-                Microsoft.Win32.RegistryKey regkeyCheckType = regKey.OpenSubKey(@"MIME\Database\Content Type\" + strKeyName);
-
-                if (regkeyCheckType.GetValue("Extension") != null)
+                using (Microsoft.Win32.RegistryKey regkeyCheckType = regKey.OpenSubKey(@"MIME\Database\Content Type\" + strKeyName))
                 {
-                    if (regkeyCheckType.GetValue("Extension").ToString().ToLower() == sExtension)
+                    if (regkeyCheckType.GetValue("Extension") != null)
                     {
-                        retval = strKeyName;
-                        regkeyCheckType.Close();
-                        break;
+                        if (regkeyCheckType.GetValue("Extension").ToString().ToLower() == sExtension)
+                        {
+                            retval = strKeyName;
+                            break;
+                        }
                     }
                 }
-                regkeyCheckType.Close();
             }
             regKeyTypes.Close();
             return retval;
